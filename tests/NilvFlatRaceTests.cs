@@ -158,6 +158,7 @@ namespace NilvFlatRace.Tests
         {
             Hero matching = NewHero("lord_a", 1, "key_a");
             Hero changed = NewHero("lord_b", 1, "key_b");
+            Hero noKey = NewHero("lord_e", 1, "");
             Hero gone = NewHero("lord_gone", 1, "key_g");
             MBSaveLoad.SaveGame("save");
             Hero.AllAliveHeroes.Remove(gone);
@@ -165,7 +166,8 @@ namespace NilvFlatRace.Tests
             LoadAndTick("save");
             Assert.Equal(1, matching.CharacterObject.Race);
             Assert.Equal(0, changed.CharacterObject.Race);
-            Assert.Contains("NPC 归位汇总：命中 1 / 跳过 1 / 未找到 1", File.ReadAllText(LogFile));
+            Assert.Equal(1, noKey.CharacterObject.Race);
+            Assert.Contains("NPC 归位汇总：命中 2 / 跳过 1 / 未找到 1", File.ReadAllText(LogFile));
         }
     }
 }

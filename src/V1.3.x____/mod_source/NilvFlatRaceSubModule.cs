@@ -86,7 +86,7 @@ namespace NilvFlatRace
                 string[] lines = File.ReadAllLines(p, Encoding.UTF8);
                 for (int i = 0; i < lines.Length; i++)
                 {
-                    string line = lines[i].Trim();
+                    string line = lines[i].Trim(' ');
                     if (line.Length == 0 || line[0] == '#') continue;
                     int tab = line.IndexOf('\t');
                     if (tab < 1) continue;
