@@ -123,10 +123,10 @@ namespace TaleWorlds.MountAndBlade
         // 主英雄视觉码：'|' 连接 12 段，第 4 段（自 0 起）种族序号，第 11 段 BodyProperties 文本
         static void Save(string saveName)
         {
-            CharacterObject co = Hero.MainHero.CharacterObject;
+            Hero hero = Hero.MainHero;
             string[] fields = new string[12];
-            fields[4] = co.Race.ToString();
-            fields[11] = Hero.MainHero.BodyProperties.ToString();
+            fields[4] = hero.CharacterObject.Race.ToString();
+            fields[11] = hero.BodyProperties.ToString();
             Saves[saveName] = new MetaData { ["CharacterVisualCode"] = string.Join("|", fields) };
         }
     }
