@@ -332,7 +332,7 @@ namespace NilvFlatRace
                     return "";
                 }
                 string content = File.ReadAllText(cfg, Encoding.UTF8);
-                int keyIdx = content.IndexOf("\"" + "face_preset_path" + "\"", StringComparison.Ordinal);
+                int keyIdx = content.IndexOf("\"face_preset_path\"", StringComparison.Ordinal);
                 if (keyIdx < 0)
                 {
                     Log("nilvflat_config.json 缺 face_preset_path，回退旧路径");
