@@ -121,7 +121,7 @@ namespace NilvFlatRace
         // 取某 hero 的 body_props key 段（无则 ""）
         static string BodyKeyOf(Hero hero)
         {
-            try { string bp = hero.BodyProperties.ToString(); return ExtractKey(bp); }
+            try { return ExtractKey(hero.BodyProperties.ToString()); }
             catch { return ""; }
         }
 
