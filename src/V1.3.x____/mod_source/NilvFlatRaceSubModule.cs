@@ -308,7 +308,7 @@ namespace NilvFlatRace
             {
                 string path = FacePresetPathFromConfig();
                 if (path.Length > 0 && File.Exists(path)) return File.ReadAllText(path, Encoding.UTF8);
-                string fallback = Path.Combine(new string[] { Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "逆旅项目", "逆旅项目", "逆旅客户端", "data", "battle", "face_lin.txt" });
+                string fallback = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "逆旅项目", "逆旅项目", "逆旅客户端", "data", "battle", "face_lin.txt");
                 if (File.Exists(fallback))
                 {
                     Log("nilvflat_config.json 缺失/坏件或路径不存在，回退旧路径：" + fallback);
